@@ -1,18 +1,13 @@
 using System.Windows.Threading;
-using Torritix.Common.LiveTime;
-using Torritix.Common.Map;
 using Torritix.Common.Threading;
 using Torritix.Toad.Interprocess;
 using Torritix.Toad.SSMSAddin;
 using Torritix.Toad.SSMSAddin.Addin;
 using Torritix.Toad.SSMSAddin.Config;
 using Torritix.Toad.SSMSAddin.Enums;
-using Torritix.Toad.SSMSAddin.LiveTime;
 using Torritix.Toad.SSMSAddin.Menus;
 using Torritix.Toad.SSMSAddin.Notification;
 using Torritix.Toad.SSMSAddin.Communication;
-using Torritix.Common.Serialisation;
-using Torritix.Toad.SSMSAddin.Serialization;
 using Torritix.Common.Enums;
 
 using EnvDTE;
