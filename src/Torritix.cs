@@ -61,7 +61,6 @@ namespace Torritix.Toad.Interprocess
 		public string Version { get; set; }
 	}
 
-	// The edition as Toad's command line names it.
 	public class AppIdentity
 	{
 		private string _edition;
