@@ -161,7 +161,7 @@ namespace SsmsHost
 			Dispatcher.PushFrame(frame);
 
 			Console.WriteLine("Commands: " + String.Join(", ", ssms.Commands));
-			var menus = Ssms.Menu(ssms.MenuBar.Items, "Menu bar: ").Concat(Ssms.Menu(ssms.ObjectExplorer.ContextMenuStrip.Items, "Object Explorer context menu: "));
+			var menus = Ssms.Menu(ssms.MenuBar.Items, "Menu bar: ").Concat(Ssms.Menu(ssms.ObjectExplorer.ContextMenuStrip.Items, "Object Explorer context menu: ")).ToList();
 			foreach (var item in menus)
 				Console.WriteLine(item.Key);
 			foreach (string text in menuItems)
