@@ -45,10 +45,9 @@ namespace Torritix.Toad.SSMSAddin35
 		/// <summary>Initializes a new instance of the <see cref="Connect">Connect</see> class.</summary>
 		public Connect()
 		{
-            var arrayenumTorritixMenus = (EnumTorritixMenus[]) Enum.GetValues(typeof (EnumTorritixMenus));
             // Capacity equals the number of EnumTorritixMenus values, though only the two menus
             // prepared below are stored.
-            _dicenumStreamMenuXamls = new Dictionary<EnumTorritixMenus, Stream>(arrayenumTorritixMenus.Length);
+            _dicenumStreamMenuXamls = new Dictionary<EnumTorritixMenus, Stream>(Enum.GetValues(typeof (EnumTorritixMenus)).Length);
 		}
 
         /// <summary>
@@ -162,10 +161,9 @@ namespace Torritix.Toad.SSMSAddin35
 			}
 			catch (Exception exception)
 			{
-				var exceptionContainer = exception;
 				// BeginInvoke queues the message, so it appears after this method has already
 				// returned.
-				MainThreadHelper.BeginInvoke(new Action<Exception>(ExceptionNotifier.ShowMessage), DispatcherPriority.Normal, exceptionContainer);
+				MainThreadHelper.BeginInvoke(new Action<Exception>(ExceptionNotifier.ShowMessage), DispatcherPriority.Normal, exception);
 			}
 		}
   
