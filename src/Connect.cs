@@ -74,7 +74,7 @@ namespace Torritix.Toad.SSMSAddin35
             debug_message(String.Format("OnConnection::application {0}", application));
 
 			addInInstance = (AddIn)addInInst;
-			dte = (DTE)addInInstance.DTE;
+			dte = addInInstance.DTE;
             _applicationObject = (DTE2)addInInstance.DTE;
 
             // Only the first OnConnection on this instance creates the loader and sets up the
