@@ -32,7 +32,7 @@ namespace Torritix.Toad.SSMSAddin35
 		/// QueryStatus and Exec compare against this exact string, which is the full type name plus
 		/// ".LaunchToad35", so renaming the class or namespace changes the command name they match.
 		/// </summary>
-		private static string FullCommandName_LaunchToad = typeof(Connect) + "." + "LaunchToad35";
+		private static string FullCommandName_LaunchToad = typeof(Connect) + ".LaunchToad35";
 
         private DTE dte;
 		private AddIn addInInstance;
